@@ -9,10 +9,10 @@ namespace GProxy
 {
     internal class Client
     {
-        private readonly HttpListener Listener = new HttpListener() { Prefixes = { $"http://203.0.113.10:{Port}/" } };
+        private readonly HttpListener Listener = new HttpListener() { Prefixes = { Environment.GetEnvironmentVariable("GPROXY_PREFIX") ?? $"http://203.0.113.10:{Port}/" } };
         private const int Port = 9003;
         private readonly int DefaultTimeout = 5;
-        private readonly string URL = "https://demo-api.ig.com/gateway/deal/";
+        private readonly string URL = Environment.GetEnvironmentVariable("GPROXY_URL") ?? "https://demo-api.ig.com/gateway/deal/";
 
         private string URLResponse;
         private string SessionToken;
