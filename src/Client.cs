@@ -130,7 +130,8 @@ namespace GProxy
                 }
                 catch (Exception)
                 {
-                    // ignored
+                    // the request could not be processed (e.g. a bad header value), let the browser know
+                    response.StatusCode = 500;
                 }
             }
         }

@@ -130,6 +130,14 @@ namespace GProxy.Tests
             {
                 Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
             }
+            using (var response = await Send(prefix + "command/sendget", ("url", "markets"), ("time", "abc")))
+            {
+                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            }
+            using (var response = await Send(prefix + "command"))
+            {
+                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            }
             client.StopWebServer();
         }
 
