@@ -309,9 +309,9 @@ namespace GProxy
                     client.DefaultRequestHeaders.Add("X-IG-API-KEY", APIKey);
                     client.DefaultRequestHeaders.Add("CST", SessionToken);
                     client.DefaultRequestHeaders.Add("X-SECURITY-TOKEN", RefreshToken);
-                    var SQ = new StringContent(SendBody);
-                    SQ.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                    using (HttpResponseMessage response = await client.PostAsync(SendURL, SQ))
+                    var bodyContent = new StringContent(SendBody);
+                    bodyContent.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+                    using (HttpResponseMessage response = await client.PostAsync(SendURL, bodyContent))
                     {
                         using (HttpContent content = response.Content)
                         {
@@ -354,9 +354,9 @@ namespace GProxy
                     client.DefaultRequestHeaders.Add("CST", SessionToken);
                     client.DefaultRequestHeaders.Add("X-SECURITY-TOKEN", RefreshToken);
                     client.DefaultRequestHeaders.Add("_method", "DELETE");
-                    var SQ = new StringContent(SendBody);
-                    SQ.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                    using (HttpResponseMessage response = await client.PostAsync(SendURL, SQ))
+                    var bodyContent = new StringContent(SendBody);
+                    bodyContent.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+                    using (HttpResponseMessage response = await client.PostAsync(SendURL, bodyContent))
                     {
                         using (HttpContent content = response.Content)
                         {
