@@ -16,7 +16,7 @@ namespace GProxy
 
         private string URLResponse;
         private string SessionToken;
-        private string RefreshToken;
+        private string SecurityToken;
         string Version;
         string Reply;
         string Error;
@@ -163,7 +163,7 @@ namespace GProxy
                                 SessionToken = Data![0];
                                 break;
                             case "x":
-                                RefreshToken = Data![0];
+                                SecurityToken = Data![0];
                                 break;
                         }
                     }
@@ -197,7 +197,7 @@ namespace GProxy
                                 SessionToken = Data![0];
                                 break;
                             case "x":
-                                RefreshToken = Data![0];
+                                SecurityToken = Data![0];
                                 break;
                         }
                     }
@@ -231,7 +231,7 @@ namespace GProxy
                                 SessionToken = Data![0];
                                 break;
                             case "x":
-                                RefreshToken = Data![0];
+                                SecurityToken = Data![0];
                                 break;
                         }
                     }
@@ -266,7 +266,7 @@ namespace GProxy
                     client.DefaultRequestHeaders.Add("Version", Version);
                     client.DefaultRequestHeaders.Add("X-IG-API-KEY", APIKey);
                     client.DefaultRequestHeaders.Add("CST", SessionToken);
-                    client.DefaultRequestHeaders.Add("X-SECURITY-TOKEN", RefreshToken);
+                    client.DefaultRequestHeaders.Add("X-SECURITY-TOKEN", SecurityToken);
                     using (HttpResponseMessage response = await client.GetAsync(SendURL))
                     {
                         using (HttpContent content = response.Content)
@@ -308,7 +308,7 @@ namespace GProxy
                     client.DefaultRequestHeaders.Add("Version", Version);
                     client.DefaultRequestHeaders.Add("X-IG-API-KEY", APIKey);
                     client.DefaultRequestHeaders.Add("CST", SessionToken);
-                    client.DefaultRequestHeaders.Add("X-SECURITY-TOKEN", RefreshToken);
+                    client.DefaultRequestHeaders.Add("X-SECURITY-TOKEN", SecurityToken);
                     var bodyContent = new StringContent(SendBody);
                     bodyContent.Headers.ContentType = new MediaTypeHeaderValue("application/json");
                     using (HttpResponseMessage response = await client.PostAsync(SendURL, bodyContent))
@@ -352,7 +352,7 @@ namespace GProxy
                     client.DefaultRequestHeaders.Add("Version", Version);
                     client.DefaultRequestHeaders.Add("X-IG-API-KEY", APIKey);
                     client.DefaultRequestHeaders.Add("CST", SessionToken);
-                    client.DefaultRequestHeaders.Add("X-SECURITY-TOKEN", RefreshToken);
+                    client.DefaultRequestHeaders.Add("X-SECURITY-TOKEN", SecurityToken);
                     client.DefaultRequestHeaders.Add("_method", "DELETE");
                     var bodyContent = new StringContent(SendBody);
                     bodyContent.Headers.ContentType = new MediaTypeHeaderValue("application/json");
