@@ -96,20 +96,19 @@ namespace GProxy
                     if (context.Request.HttpMethod == "GET")
                     {
                         // get the url components and check if it contains the desired command
-                        var absolutePath = context.Request.Url!.AbsolutePath as string;
+                        var absolutePath = context.Request.Url!.AbsolutePath;
                         if (absolutePath.IndexOf(CommandText) == 1)
                         {
                             // delete the command command to receive the required command
                             var Command = absolutePath.Remove(0, CommandText.Length + 2);
 
                             // process the rest of the url
-                            var Request = context.Request;
-                            if (ProcessCommand(Command, Request))
+                            if (ProcessCommand(Command, context.Request))
                             {
                                 responseString = Reply;
                             }
                             else
-                                responseString = $"Error: " + Error;
+                                responseString = "Error: " + Error;
 
                             // let the browser know we are sending plain text
                             response.ContentType = "text/plain";
@@ -247,7 +246,7 @@ namespace GProxy
                     break;
 
                 default:
-                    Error = "Not valid command: " + Command.ToString();
+                    Error = "Not valid command: " + Command;
                     return false;
             }
             return true;
