@@ -99,7 +99,7 @@ namespace GProxy
                         var absolutePath = context.Request.Url!.AbsolutePath;
                         if (absolutePath.IndexOf(CommandText) == 1)
                         {
-                            // delete the command command to receive the required command
+                            // delete the command text to receive the required command
                             var Command = absolutePath.Remove(0, CommandText.Length + 2);
 
                             // process the rest of the url
